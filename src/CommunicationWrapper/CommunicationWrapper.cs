@@ -282,12 +282,7 @@ namespace Wrapper
 
         private Parameter CreateParameter<T>(T paramObject)
         {
-            var jsonParam = new Parameter
-            {
-                Name = "application/json",
-                Type = ParameterType.RequestBody,
-                Value = JsonConvert.SerializeObject(paramObject)
-            };
+            var jsonParam = new Parameter("application/json", JsonConvert.SerializeObject(paramObject), ParameterType.RequestBody);
 
             return jsonParam;
         }

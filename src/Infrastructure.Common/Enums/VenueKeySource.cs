@@ -1,0 +1,7 @@
+namespace Infrastructure.Common.Enums
+{
+    public enum VenueKeySource
+    {
+        LOGS
+    }
+}
