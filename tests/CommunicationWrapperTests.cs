@@ -173,6 +173,12 @@ namespace Wrapper.Tests
         {
             Assert.Equal(2, new CommunicationWrapper(_fixture.Url).Post<Dictionary<string, int>>("post/1", new { Covers = 2 }, 5000)["Covers"]);
             Assert.Equal(3, (await new CommunicationWrapper(_fixture.Url).PostAsync<Dictionary<string, int>>("post/2", new { Covers = 3 }))["Covers"]);
+
+            // A wrapper used again sends only its newest body, and none with a GET
+            CommunicationWrapper _wrapper = new CommunicationWrapper(_fixture.Url);
+            _wrapper.Post<object>("post/3", new { Covers = 7 });
+            Assert.Equal(8, _wrapper.Post<Dictionary<string, int>>("post/3", new { Covers = 8 })["Covers"]);
+            Assert.Equal(8, _wrapper.Get<Dictionary<string, int>>("post/3")["Covers"]);
         }
 
         [Fact]

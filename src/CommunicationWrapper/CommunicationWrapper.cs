@@ -191,6 +191,8 @@ namespace Wrapper
             _request.Resource = endpoint;
             _request.Timeout = 20 * 60 * 1000; // 20 mins (Old API may take time when querying large amounts of data)
             _request.Method = Method.GET;
+            _request.Parameters.RemoveAll(pParameter => pParameter.Type == ParameterType.RequestBody);
+            _request.Body = null;
             var response = _client.Execute(_request);
 
             ValidateResponseStatus(response);
@@ -202,6 +204,8 @@ namespace Wrapper
             _request.Resource = endpoint;
             _request.Timeout = 20 * 60 * 1000; // 20 mins (Old API may take time when querying large amounts of data)
             _request.Method = Method.GET;
+            _request.Parameters.RemoveAll(pParameter => pParameter.Type == ParameterType.RequestBody);
+            _request.Body = null;
             var response = await _client.ExecuteGetTaskAsync(_request);
 
             ValidateResponseStatus(response);
@@ -217,7 +221,7 @@ namespace Wrapper
                 _request.Timeout = (int)pTimeoutMs;
             }
             var jsonParam = CreateParameter(pData);
-            _request.Parameters.Add(jsonParam);
+            _request.AddOrUpdateParameter(jsonParam);
             var response = _client.Execute(_request);
 
             ValidateResponseStatus(response);
@@ -229,7 +233,7 @@ namespace Wrapper
             _request.Resource = pEndpoint;
             _request.Method = Method.POST;
             var jsonParam = CreateParameter(pData);
-            _request.Parameters.Add(jsonParam);
+            _request.AddOrUpdateParameter(jsonParam);
             var response = await _client.ExecutePostTaskAsync(_request);
 
             ValidateResponseStatus(response);
@@ -241,7 +245,7 @@ namespace Wrapper
             _request.Resource = pEndpoint;
             _request.Method = Method.PUT;
             var jsonParam = CreateParameter(pData);
-            _request.Parameters.Add(jsonParam);
+            _request.AddOrUpdateParameter(jsonParam);
             var response = _client.Execute(_request);
 
             ValidateResponseStatus(response);
@@ -253,7 +257,7 @@ namespace Wrapper
             _request.Resource = pEndpoint;
             _request.Method = Method.PUT;
             var jsonParam = CreateParameter(pData);
-            _request.Parameters.Add(jsonParam);
+            _request.AddOrUpdateParameter(jsonParam);
             var response = await Task.Run(() => _client.Execute(_request));
 
             ValidateResponseStatus(response);
@@ -264,6 +268,8 @@ namespace Wrapper
         {
             _request.Resource = pEndpoint;
             _request.Method = Method.DELETE;
+            _request.Parameters.RemoveAll(pParameter => pParameter.Type == ParameterType.RequestBody);
+            _request.Body = null;
             var response = _client.Execute(_request);
 
             ValidateResponseStatus(response);
@@ -274,6 +280,8 @@ namespace Wrapper
         {
             _request.Resource = pEndpoint;
             _request.Method = Method.DELETE;
+            _request.Parameters.RemoveAll(pParameter => pParameter.Type == ParameterType.RequestBody);
+            _request.Body = null;
             var response = await Task.Run(() => _client.Execute(_request));
 
             ValidateResponseStatus(response);
