@@ -336,7 +336,7 @@ namespace Wrapper
                 {
                     Exception = _lordaliaEx,
                     Type = HttpStatusCode.BadRequest.ToString(),
-                    Code = 400
+                    Code = (int)HttpStatusCode.BadRequest
                 };
             }
             else if (IsSuccessful(pResponse) == false || pResponse.StatusCode != HttpStatusCode.OK)
