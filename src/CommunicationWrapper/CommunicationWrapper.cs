@@ -220,8 +220,7 @@ namespace Wrapper
             {
                 _request.Timeout = (int)pTimeoutMs;
             }
-            var jsonParam = CreateParameter(pData);
-            _request.AddOrUpdateParameter(jsonParam);
+            _request.AddOrUpdateParameter(CreateParameter(pData));
             var response = _client.Execute(_request);
 
             ValidateResponseStatus(response);
@@ -232,8 +231,7 @@ namespace Wrapper
         {
             _request.Resource = pEndpoint;
             _request.Method = Method.POST;
-            var jsonParam = CreateParameter(pData);
-            _request.AddOrUpdateParameter(jsonParam);
+            _request.AddOrUpdateParameter(CreateParameter(pData));
             var response = await _client.ExecutePostTaskAsync(_request);
 
             ValidateResponseStatus(response);
@@ -244,8 +242,7 @@ namespace Wrapper
         {
             _request.Resource = pEndpoint;
             _request.Method = Method.PUT;
-            var jsonParam = CreateParameter(pData);
-            _request.AddOrUpdateParameter(jsonParam);
+            _request.AddOrUpdateParameter(CreateParameter(pData));
             var response = _client.Execute(_request);
 
             ValidateResponseStatus(response);
@@ -256,8 +253,7 @@ namespace Wrapper
         {
             _request.Resource = pEndpoint;
             _request.Method = Method.PUT;
-            var jsonParam = CreateParameter(pData);
-            _request.AddOrUpdateParameter(jsonParam);
+            _request.AddOrUpdateParameter(CreateParameter(pData));
             var response = await Task.Run(() => _client.Execute(_request));
 
             ValidateResponseStatus(response);
@@ -290,9 +286,7 @@ namespace Wrapper
 
         private Parameter CreateParameter<T>(T paramObject)
         {
-            var jsonParam = new Parameter("application/json", JsonConvert.SerializeObject(paramObject), ParameterType.RequestBody);
-
-            return jsonParam;
+            return new Parameter("application/json", JsonConvert.SerializeObject(paramObject), ParameterType.RequestBody);
         }
 
         class LordaliaExceptionDetails
@@ -313,9 +307,7 @@ namespace Wrapper
 
         private void ValidateResponseStatus(IRestResponse pResponse)
         {
-            bool _success = IsSuccessful(pResponse);
-
-            if (_success == true)
+            if (IsSuccessful(pResponse))
             {
                 if (pResponse.StatusCode == HttpStatusCode.OK || pResponse.StatusCode == HttpStatusCode.NoContent)
                 {
