@@ -335,16 +335,9 @@ namespace Wrapper
             {
                 LordaliaException _lordaliaEx = new LordaliaException();
 
-                try
+                if (pResponse.Content.Contains("Message"))
                 {
-                    if (pResponse.Content.Contains("Message"))
-                    {
-                        _lordaliaEx = JsonConvert.DeserializeObject<LordaliaException>(pResponse.Content);
-                    }
-                }
-                catch
-                {
-                    throw;
+                    _lordaliaEx = JsonConvert.DeserializeObject<LordaliaException>(pResponse.Content);
                 }
 
                 _details = new LordaliaExceptionDetails
